@@ -13,7 +13,7 @@ namespace ERepositoryServer
     /// All contracts share this namespace; changing it breaks wire compatibility with existing
     /// clients.
     /// </summary>
-    [DataContract(Namespace = "http://erepository.example/eRepository/contract")]
+    [DataContract(Namespace = Config.NAMESPACE)]
     public class ContractVersionDto
     {
         /// <summary>
@@ -29,7 +29,7 @@ namespace ERepositoryServer
         public DateTime ServerBuildTimeUtc { get; set; }
     }
 
-    [DataContract(Namespace = "http://erepository.example/eRepository/contract")]
+    [DataContract(Namespace = Config.NAMESPACE)]
     public class CallContextDto
     {
         [DataMember(IsRequired = true)]
@@ -40,7 +40,7 @@ namespace ERepositoryServer
     /// Unlike FileIdentifier, this wire form performs no validation, so blank or null values can
     /// arrive here.
     /// </summary>
-    [DataContract(Namespace = "http://erepository.example/eRepository/contract")]
+    [DataContract(Namespace = Config.NAMESPACE)]
     public class FileIdentifierDto
     {
         [DataMember(IsRequired = true)]
@@ -50,7 +50,7 @@ namespace ERepositoryServer
         public string FileID { get; set; }
     }
 
-    [DataContract(Namespace = "http://erepository.example/eRepository/contract")]
+    [DataContract(Namespace = Config.NAMESPACE)]
     public class FileMetadataDto
     {
         public FileMetadataDto()
@@ -138,7 +138,7 @@ namespace ERepositoryServer
     /// <summary>
     /// Image data may be omitted, letting size and format be sent without the bytes.
     /// </summary>
-    [DataContract(Namespace = "http://erepository.example/eRepository/contract")]
+    [DataContract(Namespace = Config.NAMESPACE)]
     public class FileThumbnailDto
     {
         public FileThumbnailDto()
@@ -174,7 +174,7 @@ namespace ERepositoryServer
     /// <summary>
     /// Fields a client supplies when adding a file; all are optional at the contract level.
     /// </summary>
-    [DataContract(Namespace = "http://erepository.example/eRepository/contract")]
+    [DataContract(Namespace = Config.NAMESPACE)]
     public class FileNewMetadataDto
     {
         [DataMember()]
@@ -212,7 +212,7 @@ namespace ERepositoryServer
     /// Fields a client may change on an existing file; identity, hashes, length and creation data
     /// are not part of it.
     /// </summary>
-    [DataContract(Namespace = "http://erepository.example/eRepository/contract")]
+    [DataContract(Namespace = Config.NAMESPACE)]
     public class FileUpdateMetadataDto
     {
         [DataMember()]
@@ -241,7 +241,7 @@ namespace ERepositoryServer
     /// Every criterion is optional; the From/To pairs describe ranges on the matching metadata
     /// fields.
     /// </summary>
-    [DataContract(Namespace = "http://erepository.example/eRepository/contract")]
+    [DataContract(Namespace = Config.NAMESPACE)]
     public class MetadataFilterDto
     {
         [DataMember()]
@@ -296,7 +296,7 @@ namespace ERepositoryServer
         public long? LengthTo { get; set; }
     }
 
-    [DataContract(Namespace = "http://erepository.example/eRepository/contract")]
+    [DataContract(Namespace = Config.NAMESPACE)]
     public class SortDescriptorDto
     {
         [DataMember()]
@@ -312,7 +312,7 @@ namespace ERepositoryServer
     /// <summary>
     /// All criteria optional; Operations lists the operation types to match.
     /// </summary>
-    [DataContract(Namespace = "http://erepository.example/eRepository/contract")]
+    [DataContract(Namespace = Config.NAMESPACE)]
     public class LogFilterDto
     {
         [DataMember()]
@@ -343,7 +343,7 @@ namespace ERepositoryServer
         public string VisitID { get; set; }
     }
 
-    [DataContract(Namespace = "http://erepository.example/eRepository/contract")]
+    [DataContract(Namespace = Config.NAMESPACE)]
     public class LogRecordDto
     {
         public LogRecordDto()

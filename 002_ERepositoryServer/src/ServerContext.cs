@@ -9,7 +9,6 @@ using System.Runtime.Serialization.Json;
 using System.ServiceModel.Activation;
 using ERepositoryServer.Authentication;
 using System.Security.Principal;
-using Exceptions = ERepositoryServer.Persistence.Exceptions;
 
 namespace ERepositoryServer
 {

@@ -7,7 +7,6 @@ namespace ERepositoryServer.Authentication
 	using System.Text.RegularExpressions;
 	using System.Web;
 
-	using valvivex.tools;
 
 	using ERepositoryServer.Configuration;
 	using ERepositoryServer.Persistence;

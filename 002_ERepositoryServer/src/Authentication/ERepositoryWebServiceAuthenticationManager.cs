@@ -16,7 +16,6 @@ namespace ERepositoryServer.Authentication
 	using System.Web;
 
 	using valvivex.servercore;
-	using valvivex.tools;
 
 	using ERepositoryServer.ErrorHandling;
 	using ERepositoryServer.Persistence;

@@ -7,7 +7,6 @@ namespace ERepositoryServer.Authentication
 	using System.Security.Principal;
 	using System.ServiceModel;
 
-	using valvivex.tools;
 
 	// Default UsernamePasswordValidator fails if the password is empty. NoneUserNamePasswordValidator accepts both empty user name and empty password.
 

@@ -12,9 +12,7 @@ namespace ERepositoryServer.Persistence
 	using System.Xml.Serialization;
 	using ERepositoryServer.Persistence;
 
-	using valvivex.tools;
 	using Resources = ERepositoryServer.Properties.Resources;
-	using Persistor = ERepositoryServer.Persistence.IPersistor;
 	using PersistorSettings = System.Collections.Generic.IDictionary<string, string>;
 	using AuthProvider = ERepositoryServer.Authentication.IAuthProvider;
 	using AuthProviderSettings = System.Collections.Generic.IDictionary<string, string>;

@@ -1,0 +1,13 @@
+using Xunit;
+
+namespace ERepositoryTests.Server
+{
+	public class SampleWarehouseTests
+	{
+		[Fact]
+		public void Placeholder()
+		{
+			Assert.NotNull(ERepositoryServer.Config.NAMESPACE);
+		}
+	}
+}
