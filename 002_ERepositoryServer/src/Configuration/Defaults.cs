@@ -25,7 +25,8 @@ namespace ERepositoryServer.Configuration
 		protected override void InitializeDefault()
 		{
 			// this section does not support serialization, have to parse config manually
-
+			// (Mono marks child collections created while the section is read-only as read-only too)
+			_initializing = true;
 			using(Stream xmlStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(GetType(), "Defaults.xml"))
 			using(XmlReader xmlReader = XmlReader.Create(xmlStream))
 			{
@@ -41,6 +42,7 @@ namespace ERepositoryServer.Configuration
 
 			// remove ugly SAMPLE definition from the top of the aisDefinitions element to force users to overwrite it if they want to see it at the top of the list
 			AisDefinitions.RemoveAisDefinition("SAMPLE");
+			_initializing = false;
 		}
 
 
@@ -71,8 +73,10 @@ namespace ERepositoryServer.Configuration
 
 		public override bool IsReadOnly()
 		{
-			return true;
+			return !_initializing;
 		}
+
+		private bool _initializing;
 
 
 		[ConfigurationPropertyAttribute("AisDefinitions")]

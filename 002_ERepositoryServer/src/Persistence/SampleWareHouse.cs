@@ -109,9 +109,8 @@ namespace ERepositoryServer.Persistence
 			}
 
 			/// <summary>
-			/// Removing from the list shifts every later row down by one, but their entries in
-			/// _index1 keep the old indexes, so lookups after a delete can point at the wrong row
-			/// or past the end.
+			/// Removing from the list shifts every later row down by one, so their entries in
+			/// _index1 are shifted down with them.
 			/// </summary>
 			protected override void OnRemoveAt(Int32 index)
 			{
@@ -126,6 +125,8 @@ namespace ERepositoryServer.Persistence
 
 				if (oldKey != null)
 					_index1.Remove(oldKey);
+				foreach (var key in _index1.Where(E => E.Value > index).Select(E => E.Key).ToList())
+					_index1[key]--;
 			}
 
 			Dictionary<FileIdentifier, int> _index1 = new Dictionary<FileIdentifier, int>();
