@@ -34,8 +34,8 @@ namespace valneDor
         }
 
         /// <summary>
-        /// Passed to StopJetty as stopWait, which multiplies it by 1000 before using it as the
-        /// socket receive timeout.
+        /// Passed to StopJetty in seconds as stopWait, which multiplies it by 1000 before using it
+        /// as the socket receive timeout.
         /// </summary>
         const Int32 STOP_WAIT_MILISECONDS = 10000;
 
@@ -208,7 +208,7 @@ namespace valneDor
             WriteLineIf(true, string.Format("[{0}]|+TryStopJetty|{1}", ssIntfDisplayName, DateTime.Now.ToString("o")));
             try
             {
-                JettyStopTask.StopJettyResult result = new JettyStopTask(logger).StopJetty(CGMJETTYSTOPPORT, CGMJETTYSTOPPASSWORD, STOP_WAIT_MILISECONDS);
+                JettyStopTask.StopJettyResult result = new JettyStopTask(logger).StopJetty(CGMJETTYSTOPPORT, CGMJETTYSTOPPASSWORD, STOP_WAIT_MILISECONDS / 1000);
                 WriteLineIf(true, string.Format("[{0}]|StopJetty done|{1}|{2}", ssIntfDisplayName, DateTime.Now.ToString("o"), result));
 
                 if (result == JettyStopTask.StopJettyResult.JettyStopped)
