@@ -180,7 +180,7 @@ namespace ERepositoryPgPersistor
 
             if (!string.IsNullOrEmpty(Filter.FileID))
             {
-                cmd.Parameters.AddWithValue("@fileid", Filter.FileID);
+                cmd.Parameters.AddWithValue("@fileid", new Guid(Filter.FileID));
             }
 
             if (!string.IsNullOrEmpty(Filter.PatientID))

@@ -139,11 +139,11 @@ namespace ERepositoryPgPersistor
                 // condition is written, so an unknown flag can never quietly widen or narrow the
                 // search.
                 if (((includeSafe
-                    & ~(FileSignatureStateInclude.IncludeNoSig
-                    | FileSignatureStateInclude.IncludeSigValid
-                    | FileSignatureStateInclude.IncludeSigInvalid
-                    | FileSignatureStateInclude.IncludeSigExpired
-                    | FileSignatureStateInclude.IncludeSigNotVerified))) != 0)
+                    & ~(FileSignatureStateInclude.Unknown
+                    | FileSignatureStateInclude.NotSigned
+                    | FileSignatureStateInclude.SignedWithoutTimestamp
+                    | FileSignatureStateInclude.SignedWithTimestamp
+                    | FileSignatureStateInclude.Unrecognized))) != 0)
                 {
                     throw new InvalidEnumArgumentException
                     (
@@ -153,20 +153,20 @@ namespace ERepositoryPgPersistor
                     );
                 }
 
-                // For IncludeNoSig | IncludeSigExpired with earlier conditions present, this
+                // For Unknown | SignedWithTimestamp with earlier conditions present, this
                 // yields "AND (signaturestate IS NULL OR signaturestate = 2)".
                 string orsep = sb.Length > 0 ? "AND (" : "(";
 
-                // NULL
-                if ((includeSafe & FileSignatureStateInclude.IncludeNoSig) != 0)
+                // NULL (Unknown)
+                if ((includeSafe & FileSignatureStateInclude.Unknown) != 0)
                 {
                     sb.Append(orsep);
                     sb.AppendLine("signaturestate IS NULL");
                     orsep = " OR ";
                 }
 
-                // Valid
-                if ((includeSafe & FileSignatureStateInclude.IncludeSigValid) != 0)
+                // NotSigned
+                if ((includeSafe & FileSignatureStateInclude.NotSigned) != 0)
                 {
                     sb.Append(orsep);
                     // The state codes 0 to 3 are written into the SQL as literals, so they must
@@ -176,24 +176,24 @@ namespace ERepositoryPgPersistor
                     orsep = " OR ";
                 }
 
-                // Invalid
-                if ((includeSafe & FileSignatureStateInclude.IncludeSigInvalid) != 0)
+                // SignedWithoutTimestamp
+                if ((includeSafe & FileSignatureStateInclude.SignedWithoutTimestamp) != 0)
                 {
                     sb.Append(orsep);
                     sb.AppendLine(string.Format("signaturestate = {0}", 1));
                     orsep = " OR ";
                 }
 
-                // Expired
-                if ((includeSafe & FileSignatureStateInclude.IncludeSigExpired) != 0)
+                // SignedWithTimestamp
+                if ((includeSafe & FileSignatureStateInclude.SignedWithTimestamp) != 0)
                 {
                     sb.Append(orsep);
                     sb.AppendLine(string.Format("signaturestate = {0}", 2));
                     orsep = " OR ";
                 }
 
-                // NotVerified
-                if ((includeSafe & FileSignatureStateInclude.IncludeSigNotVerified) != 0)
+                // Unrecognized
+                if ((includeSafe & FileSignatureStateInclude.Unrecognized) != 0)
                 {
                     sb.Append(orsep);
                     sb.AppendLine(string.Format("signaturestate = {0}", 3));
@@ -252,7 +252,7 @@ namespace ERepositoryPgPersistor
 
             if (!string.IsNullOrEmpty(Filter.FileID))
             {
-                cmd.Parameters.AddWithValue("@fileid", Filter.FileID);
+                cmd.Parameters.AddWithValue("@fileid", new Guid(Filter.FileID));
             }
 
             if (Filter.FileDateFrom.HasValue)

@@ -73,7 +73,7 @@ namespace ERepositoryPgPersistor
             // CreateWhereClause.
             for (int i = 0; i < Identifiers.Length; i++)
             {
-                cmd.Parameters.AddWithValue("@fileid" + i, Identifiers[i].FileID);
+                cmd.Parameters.AddWithValue("@fileid" + i, new Guid(Identifiers[i].FileID));
             }
         }
     }

@@ -126,7 +126,10 @@ namespace ERepositoryPgPersistor
         if (!Directory.Exists(s))
         {
           Directory.CreateDirectory(s);
-          ERepositoryServer.Persistence.Helpers.SetDirectorySecurity(s, readAccess: true, writeAccess: true, changeAcl: true, takeOwnership: true);
+          if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+          { // Windows ACLs only
+            ERepositoryServer.Persistence.Helpers.SetDirectorySecurity(s, admins: true, system: true, locService: true, netService: true);
+          }
         }
 
         try
@@ -354,7 +357,7 @@ namespace ERepositoryPgPersistor
         t.Connection, t))
       {
         cmd.Parameters.AddWithValue("@repository", file.Repository);
-        cmd.Parameters.AddWithValue("@fileid", file.FileID);
+        cmd.Parameters.AddWithValue("@fileid", new Guid(file.FileID));
         exists = (long)cmd.ExecuteScalar() > 0;
       }
       return exists;
@@ -616,7 +619,7 @@ WHERE NOT EXISTS (SELECT 1 FROM upsert);
 
         if (logInfo != null)
         {
-          LogOperation(t, new Guid(fileIdentifier.FileID), fileIdentifier.Repository, logInfo, ERepositoryServer.Persistence.OperationType.Edit, null);
+          LogOperation(t, new Guid(fileIdentifier.FileID), fileIdentifier.Repository, logInfo, ERepositoryServer.Persistence.OperationType.Update, null);
         }
 
         if (!string.IsNullOrWhiteSpace(tmpPath))
@@ -832,7 +835,7 @@ INSERT INTO
 
         if (logInfo != null)
         {
-          LogOperation(t, fileIdGuid, metadata.Repository, logInfo, ERepositoryServer.Persistence.OperationType.Add, null);
+          LogOperation(t, fileIdGuid, metadata.Repository, logInfo, ERepositoryServer.Persistence.OperationType.Create, null);
         }
         t.Commit();
       }
@@ -923,7 +926,7 @@ VALUES(
         using (var cmd = t.CreateCommand("SELECT filepath FROM erepository.metadata WHERE repository=@repository AND fileid=@fileid"))
         {
           cmd.Parameters.AddWithValue("@repository", file.Repository);
-          cmd.Parameters.AddWithValue("@fileid", file.FileID);
+          cmd.Parameters.AddWithValue("@fileid", new Guid(file.FileID));
           filePath = cmd.ExecuteScalar() as string;
         }
         t.Commit();
@@ -975,7 +978,7 @@ VALUES(
         t.Connection, t))
       {
         cmd.Parameters.AddWithValue("@repository", file.Repository);
-        cmd.Parameters.AddWithValue("@fileid", file.FileID);
+        cmd.Parameters.AddWithValue("@fileid", new Guid(file.FileID));
         using (var r = cmd.ExecuteReader())
         {
           int counter = 0;
@@ -1012,7 +1015,7 @@ VALUES(
           t.Connection, t))
         {
           cmd.Parameters.AddWithValue("@repository", file.Repository);
-          cmd.Parameters.AddWithValue("@fileid", file.FileID);
+          cmd.Parameters.AddWithValue("@fileid", new Guid(file.FileID));
           affectedRowCount = cmd.ExecuteNonQuery();
         }
 
@@ -1098,7 +1101,7 @@ VALUES(
 
             if (logInfo != null)
             {
-              LogOperation(t, new Guid(file.FileID), file.Repository, logInfo, ERepositoryServer.Persistence.OperationType.Edit, null);
+              LogOperation(t, new Guid(file.FileID), file.Repository, logInfo, ERepositoryServer.Persistence.OperationType.Update, null);
             }
 
             File.Move(fullPath, fullBackPath);
