@@ -1,7 +1,6 @@
 using VALVIVEX.Tools;
 using valvivex.lib;
 using valvivex.servercore;
-using cgmbackup;
 using ERepositoryMedicusPersistor.Properties;
 using ERepositoryServer;
 using ERepositoryServer.Persistence;
@@ -109,6 +108,10 @@ namespace ERepositoryMedicusPersistor
 					if (!string.IsNullOrWhiteSpace(metadata.PatientID) && !ExistsPatient(aTransaction, metadata.PatientID))
 					{
 						throw new ArgumentException("Patient ID '" + metadata.PatientID + "' does not exist in the database.", "metadata");
+					}
+					if (string.IsNullOrWhiteSpace(metadata.FileName))
+					{
+						return;
 					}
 					string filePath = Path.Combine(repository, GetEParafaFileContentPath(metadata.DirectoryName, metadata.FileName, metadata.FileExtension));
 					if (FileExists(aTransaction, filePath))
@@ -275,7 +278,7 @@ namespace ERepositoryMedicusPersistor
 				aTransaction = new ATransaction(tenant.AisUrl, state);
 				if (logInfo != null)
 				{
-					LogOperation(aTransaction, file.Repository, int.Parse(file.FileID), OperationType.ReadFile, logInfo, null);
+					LogOperation(aTransaction, file.Repository, int.Parse(file.FileID), OperationType.Read, logInfo, null);
 				}
 				FileMetadata fileMetadata = LoadFileMetadata(aTransaction, file);
 				if (fileMetadata != null && fileMetadata.Length >= 0)
@@ -574,7 +577,7 @@ namespace ERepositoryMedicusPersistor
 					}
 					sql = "SELECT COUNT(*) FROM (" + select + ")";
 					fbCommand.CommandText = sql;
-					totalLength = (int)fbCommand.ExecuteScalar();
+					totalLength = Convert.ToInt32(fbCommand.ExecuteScalar());
 				}
 				aTransaction.Commit();
 			}
@@ -655,7 +658,7 @@ namespace ERepositoryMedicusPersistor
 			using (FbCommand fbCommand = c.CreateCommand())
 			{
 				fbCommand.CommandText = "\r\nSELECT COUNT(*)\r\nFROM RDB$RELATION_FIELDS\r\nWHERE RDB$RELATION_NAME = 'VERSION' AND RDB$FIELD_NAME IN ('VERSIONNUM', 'CONFIG')";
-				return (int)fbCommand.ExecuteScalar() == 2;
+				return Convert.ToInt32(fbCommand.ExecuteScalar()) == 2;
 			}
 		}
 
@@ -1309,7 +1312,7 @@ namespace ERepositoryMedicusPersistor
 
 		private static void LogOperation(ATransaction t, string repository, int fileId, OperationType operation, LogInfo logInfo, string parameters)
 		{
-			if (operation != OperationType.ReadFile)
+			if (operation != OperationType.Read)
 			{
 				throw new ArgumentException("Unsupported logging operation 'operation'");
 			}
