@@ -437,7 +437,9 @@ namespace ERepositoryServer
             // This uses the same one-shot removal as AddFileContent. Here only restore metadata is
             // accepted. A prepared add tuple ends in the "unknown type" exception and is still
             // consumed.
-            object cachedObject = _cache.Remove(metadataID);
+            // Remove alone still returns an entry past its expiration until the cache trims it;
+            // Get returns null for it.
+            object cachedObject = _cache.Get(metadataID) == null ? null : _cache.Remove(metadataID);
             FileMetadata restoreMetadata = cachedObject as FileMetadata;
             if (restoreMetadata != null)
             {
@@ -575,7 +577,7 @@ namespace ERepositoryServer
             {
                 // The entry is removed before the access check below, so a metadataID is consumed
                 // even when the write is then denied.
-                object cachedObject = _cache.Remove(metadataID);
+                object cachedObject = _cache.Get(metadataID) == null ? null : _cache.Remove(metadataID);
                 // A missing entry and an expired entry look the same: both come back as null.
                 if (cachedObject == null)
                     // If cachedObject is null, then metadataID doesn't exist.
@@ -642,7 +644,7 @@ namespace ERepositoryServer
             // second call with the same ID finds nothing and throws. The runtime type of the
             // cached object selects the operation: FileMetadata means restore, and Tuple<string,
             // FileNewMetadata> means add.
-            object cachedObject = _cache.Remove(metadataID);
+            object cachedObject = _cache.Get(metadataID) == null ? null : _cache.Remove(metadataID);
             // Restore is tested before add because PrepareMetadataForRestore caches a bare
             // FileMetadata, while PrepareMetadataForAdd caches a tuple. Changing either cached
             // shape requires changing this dispatch too.
