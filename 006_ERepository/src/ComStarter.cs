@@ -537,8 +537,9 @@ namespace ERepository
                 Trace.WriteLineIf(ssIntf.Enabled, 
                     $"[{ssIntf.DisplayName}]|{DateTime.Now.ToString("o")}|+UpdateFile|{hwndOwner}|{repository}|{fileID}|{metadata}|{content}|{uiShowDelayMs}|{allowAbort}");
                 IWin32Window dlgOwner = WindowFromHandle(hwndOwner);
+                // Without a stream only the metadata are updated.
                 inner.UpdateFile(dlgOwner, repository, fileID, (FileMetadata)metadata, 
-                    new DataStreamFromComStream(content), TimeSpan.FromMilliseconds(uiShowDelayMs), 
+                    content == null ? null : new DataStreamFromComStream(content), TimeSpan.FromMilliseconds(uiShowDelayMs), 
                     allowAbort);
                 Trace.WriteLineIf(ssIntf.Enabled,
                     $"[{ssIntf.DisplayName}]|{DateTime.Now.ToString("o")}|-UpdateFile");

@@ -7,7 +7,6 @@ using System.Text;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using VALVIVEX.Tools.Extensions;
 using VALVIVEX.Tools.Helpers;
 
 namespace ERepository

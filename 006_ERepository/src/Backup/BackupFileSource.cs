@@ -4,8 +4,6 @@ namespace ERepository.Backup
 	using System.IO;
 	using System.Text;
 
-	using VALVIVEX.Tools.Xml;
-
 	/// <summary>
 	/// Backup file source.
 	/// </summary>

@@ -390,6 +390,10 @@ namespace ERepository.UI
         #region Protected methods
         protected override void Dispose(bool disposing)
         {
+            // The provider outlives the dialog, so its handler is removed; otherwise the next job
+            // would report progress to this disposed form.
+            if (disposing && ProgressProvider != null)
+                ProgressProvider.ProgressMessage -= ProgressProvider_ProgressMessage;
             if (disposing && (components != null))
             {
                 components.Dispose();
