@@ -7,15 +7,17 @@ namespace ERepositoryExample
 	/// <summary>
 	/// Uses the client library as a COM client would: creates ComStarter, initializes it and runs
 	/// the file jobs against a running server, printing what comes back.
-	/// Usage: ERepositoryExample.exe server aisType aisUrl user password repository localFile
+	/// With a backup folder it also backs the repository up to a folder and to a zip there, updates
+	/// both backups and restores the deleted file from the zip.
+	/// Usage: ERepositoryExample.exe server aisType aisUrl user password repository localFile [backupFolder]
 	/// </summary>
 	internal static class Program
 	{
 		private static int Main(string[] args)
 		{
-			if (args.Length != 7)
+			if (args.Length != 7 && args.Length != 8)
 			{
-				Console.Error.WriteLine("Usage: ERepositoryExample.exe <server> <aisType> <aisUrl> <user> <password> <repository> <localFile>");
+				Console.Error.WriteLine("Usage: ERepositoryExample.exe <server> <aisType> <aisUrl> <user> <password> <repository> <localFile> [<backupFolder>]");
 				return 2;
 			}
 			string repository = args[5];
@@ -74,8 +76,33 @@ namespace ERepositoryExample
 				IFileMetadata updated = com.LoadFileMetadata(repository, added.FileID, 0);
 				Console.WriteLine("UpdateFileMetadata: Tag='{0}' VisitID='{1}'", updated.Tag, updated.VisitID);
 
+				string folder = null, zip = null;
+				if (args.Length == 8)
+				{
+					folder = Path.Combine(Path.GetFullPath(args[7]), "backup");
+					zip = folder + ".zip";
+					// OLE date 0 = full backup; overwrite an earlier backup of the same name
+					Console.WriteLine("CreateBackup to a folder: {0} file(s) in {1}, log {1}.log",
+						com.CreateBackup(0, folder, repository, DateTime.FromOADate(0), true, folder + ".log", -1, false), folder);
+					Console.WriteLine("CreateBackup to a zip: {0} file(s) in {1}",
+						com.CreateBackup(0, zip, repository, DateTime.FromOADate(0), true, zip + ".log", -1, false), zip);
+					System.Threading.Thread.Sleep(1000);
+					File.AppendAllText(downloaded, Environment.NewLine + "changed for the backup update");
+					com.UpdateFileContentFromLocalFile(0, repository, added.FileID, downloaded, -1, false);
+					Console.WriteLine("UpdateBackup of the folder: {0} new or changed file(s)", com.UpdateBackup(0, folder, repository, false, folder + ".log", -1, false));
+					Console.WriteLine("UpdateBackup of the zip: {0} new or changed file(s)", com.UpdateBackup(0, zip, repository, false, zip + ".log", -1, false));
+				}
+
 				Console.WriteLine("DeleteFile: " + com.DeleteFile(repository, added.FileID));
 				Console.WriteLine("LoadFileMetadata after delete: " + (com.LoadFileMetadata(repository, added.FileID, 0) == null ? "none" : "still there"));
+
+				if (zip != null)
+				{
+					Console.WriteLine("RestoreFromBackup from the zip: {0} file(s), log {1}.restore.log", com.RestoreFromBackup(0, zip, repository, zip + ".restore.log", -1, false), zip);
+					IFileMetadata restored = com.LoadFileMetadata(repository, added.FileID, 0);
+					Console.WriteLine("Restored: {0} {1} {2} bytes", restored.FileID, restored.FilePath, restored.Length);
+					Console.WriteLine("DeleteFile: " + com.DeleteFile(repository, added.FileID));
+				}
 				File.Delete(downloaded);
 				return 0;
 			}

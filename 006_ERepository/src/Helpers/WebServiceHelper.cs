@@ -290,6 +290,13 @@ namespace ERepository.Helpers
 			{
 				throw MapException(settings, ex);
 			}
+			catch
+			{
+				// An upload broken off (e.g. the job aborted by the user) must not leave the
+				// server waiting for the rest of the body.
+				request.Abort();
+				throw;
+			}
 			using (HttpWebResponse response = GetResponse(settings, request))
 			{
 				byte[] reply = ReadAll(response);

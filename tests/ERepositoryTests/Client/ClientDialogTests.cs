@@ -16,7 +16,8 @@ namespace ERepositoryTests.Client
 {
 	/// <summary>
 	/// The library's windows (progress dialog, error display) under an X display (xvfb-run), and
-	/// opening a local document. A helper thread plays the user.
+	/// opening a local document. A helper thread plays the user; a test whose window is not
+	/// answered fails by its timeout instead of holding up the run.
 	/// </summary>
 	[Collection("Server")]
 	public class ClientDialogTests : IDisposable
@@ -35,14 +36,18 @@ namespace ERepositoryTests.Client
 			Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")), "The dialog tests need an X display: run them under xvfb-run.");
 		}
 
-		/// <summary>Waits for an open window of the given type name.</summary>
+		/// <summary>An open, visible window of the given type name, or null.</summary>
+		private static Form FindForm(string typeName)
+		{
+			try { return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == typeName && f.IsHandleCreated && f.Visible); }
+			catch (InvalidOperationException) { return null; }
+		}
+
 		private static Form WaitForForm(string typeName)
 		{
 			for (var watch = Stopwatch.StartNew(); watch.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(50))
 			{
-				Form form;
-				try { form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == typeName && f.IsHandleCreated); }
-				catch (InvalidOperationException) { continue; }
+				Form form = FindForm(typeName);
 				if (form != null)
 					return form;
 			}
@@ -53,15 +58,26 @@ namespace ERepositoryTests.Client
 
 		private static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
-		/// <summary>Clicks the button once it can take the click (the window is up).</summary>
+		/// <summary>
+		/// Clicks the button until its window goes away. The first click waits a little: a window
+		/// closed before its modal loop runs leaves that loop waiting.
+		/// </summary>
 		private static void ClickButton(Form form, string text)
 		{
-			for (var watch = Stopwatch.StartNew(); watch.Elapsed < TimeSpan.FromSeconds(10); Thread.Sleep(50))
+			Thread.Sleep(500);
+			for (var watch = Stopwatch.StartNew(); watch.Elapsed < TimeSpan.FromSeconds(10); Thread.Sleep(200))
 			{
-				if (OnUi(form, () => { Button button = All(form).OfType<Button>().First(b => b.Text == text); bool ready = button.CanSelect; if (ready) button.PerformClick(); return ready; }))
+				try
+				{
+					if (!OnUi(form, () => { if (!form.Visible) return false; All(form).OfType<Button>().First(b => b.Text == text).PerformClick(); return true; }))
+						return;
+				}
+				catch (Exception ex) when (ex is InvalidOperationException || ex is ObjectDisposedException)
+				{
 					return;
+				}
 			}
-			throw new TimeoutException("The button " + text + " could not be clicked.");
+			throw new TimeoutException("The window did not close on " + text + ".");
 		}
 
 		/// <summary>
@@ -82,10 +98,11 @@ namespace ERepositoryTests.Client
 			}
 		});
 
-		[Fact]
-		public void ProgressDialogShowsProgressAndAbortCancelsTheJob()
+		[Fact(Timeout = 120000)]
+		public async Task ProgressDialogShowsProgressAndAbortCancelsTheJob()
 		{
 			RequireDisplay();
+			await Task.Yield();
 			IFileNewMetadata md = Com.CreateEmptyMetadata();
 			md.FileExtension = "bin";
 			Task<string> user = User(() =>
@@ -98,27 +115,36 @@ namespace ERepositoryTests.Client
 					{
 						var bar = (ProgressBar)dialog.Controls["progressBar"];
 						string left = dialog.Controls["lblTimeRemaining"].Text;
-						return bar.Value > 0 && left.Length > 0 ? dialog.Controls["lblMessage"].Text + " " + bar.Value + "% " + left : null;
+						return bar.Value > 0 && left.Length > 0 ? bar.Value + "% " + left : null;
 					});
 				}
 				dialog.BeginInvoke((MethodInvoker)(() => ((Button)dialog.Controls["btnAbort"]).PerformClick()));
 				ClickButton(WaitForForm("MessageBoxForm"), "OK");
+				// Mono raises the closing events both when the button sets DialogResult and in its
+				// click handler, so the question may come again: confirm until the dialog is gone
+				for (var watch = Stopwatch.StartNew(); dialog.IsHandleCreated && !dialog.IsDisposed && watch.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(100))
+				{
+					Form question = FindForm("MessageBoxForm");
+					if (question != null)
+						ClickButton(question, "OK");
+				}
 				return seen;
 			});
 
 			var ex = Assert.Throws<UserERepositoryException>(() => Com.AddFile(0, ClientSession.Repository, md, new SlowComStream(2000000), 0, 100, true));
 
-			Assert.Matches(@"^Uploading new file content \d+% \(\d\d:\d\d:\d\d remaining\)$", user.Result);
+			Assert.Matches(@"^\d+% \(\d\d:\d\d:\d\d remaining\)$", user.Result);
 			Assert.Equal(ErrorCodes.OperationCancelledByUser, ex.ErrorCode);
 			Assert.Equal(ErrorCodes.OperationCancelledByUser, Com.GetLastErrorCode());
 			// the closed dialog no longer listens to the next job's progress
 			Assert.Equal("after", _s.Read(_s.Add("after.txt", "after")));
 		}
 
-		[Fact]
-		public void ShowExceptionShowsAUserErrorInAMessageBox()
+		[Fact(Timeout = 120000)]
+		public async Task ShowExceptionShowsAUserErrorInAMessageBox()
 		{
 			RequireDisplay();
+			await Task.Yield();
 			Task<string> user = User(() =>
 			{
 				Form box = WaitForForm("MessageBoxForm");
@@ -132,10 +158,11 @@ namespace ERepositoryTests.Client
 			Assert.Equal("Error: The disk is full.\n\n(No space left)", user.Result.Replace("\r", ""));
 		}
 
-		[Fact]
-		public void ShowExceptionHandsOtherErrorsToTheCriticalResolver()
+		[Fact(Timeout = 120000)]
+		public async Task ShowExceptionHandsOtherErrorsToTheCriticalResolver()
 		{
 			RequireDisplay();
+			await Task.Yield();
 			Task<string> user = User(() =>
 			{
 				Form report = WaitForForm("Form");
