@@ -128,6 +128,9 @@ namespace System.ServiceModel.Description
 			public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
 			{
 				_gate.Wait();
+				// Mono's channel factories and listeners leave the TransactionScope they open as the ambient transaction of
+				// the thread that opened them; WCF runs an operation without one, so a stray one must not reach it
+				System.Transactions.Transaction.Current = null;
 				object http;
 				if (request.Properties.TryGetValue(HttpRequestMessageProperty.Name, out http) &&
 					((HttpRequestMessageProperty)http).Headers[HeadRequests.MethodHeader] == "HEAD")
