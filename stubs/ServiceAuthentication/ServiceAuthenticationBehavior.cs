@@ -3,7 +3,8 @@
 // identity from the transport (Basic through the host's UserNamePasswordValidator), a fresh
 // ServiceSecurityContext whose AuthorizationContext Properties start with "Identities", the manager
 // before the operation, its exception ending the request through the error handlers, and
-// PrincipalPermissionMode.Custom taking Thread.CurrentPrincipal from Properties["Principal"].
+// PrincipalPermissionMode.Custom taking Thread.CurrentPrincipal from Properties["Principal"]. A request
+// whose body does not deserialize gets no BeforeSendReply from Mono: the formatter ends it instead.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IdentityModel.Policy;
@@ -45,7 +46,8 @@ namespace System.ServiceModel.Description
 	public sealed class ServiceAuthenticationBehavior : IServiceBehavior
 	{
 		// Mono keeps ServiceSecurityContext.Current in one static field (not per thread), so requests
-		// that carry a security context run one at a time, from AfterReceiveRequest to BeforeSendReply.
+		// that carry a security context run one at a time, from AfterReceiveRequest to BeforeSendReply
+		// (or to a failed DeserializeRequest).
 		static readonly SemaphoreSlim _gate = new SemaphoreSlim(1, 1);
 		static readonly FieldInfo _currentField = typeof(ServiceSecurityContext).GetField("current", BindingFlags.Static | BindingFlags.NonPublic);
 		static readonly FieldInfo _primaryIdentityField = typeof(ServiceSecurityContext).GetField("primary_identity", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -93,6 +95,7 @@ namespace System.ServiceModel.Description
 					foreach (DispatchOperation operation in endpointDispatcher.DispatchRuntime.Operations)
 					{
 						operation.Invoker = new Invoker(operation.Invoker);
+						operation.Formatter = new Formatter(operation.Formatter);
 					}
 				}
 			}
@@ -104,6 +107,7 @@ namespace System.ServiceModel.Description
 			public Exception Error;
 			public bool Basic;
 			public string Realm;
+			public bool Ended;
 			public void Attach(OperationContext owner) { }
 			public void Detach(OperationContext owner) { }
 		}
@@ -215,10 +219,21 @@ namespace System.ServiceModel.Description
 				}
 				finally
 				{
-					_currentField.SetValue(null, null);
-					Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity(String.Empty), null);
-					_gate.Release();
+					EndRequest(state);
 				}
+			}
+
+			/// <summary>Clears the request's security context and releases the gate, once per request.</summary>
+			public static void EndRequest(RequestState state)
+			{
+				if (state.Ended)
+				{
+					return;
+				}
+				state.Ended = true;
+				_currentField.SetValue(null, null);
+				Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity(String.Empty), null);
+				_gate.Release();
 			}
 
 			/// <summary>The identity WCF makes from a Basic Authorization header with the host's validator.</summary>
@@ -249,6 +264,39 @@ namespace System.ServiceModel.Description
 				{
 					return null;
 				}
+			}
+		}
+
+		/// <summary>Ends the request when its body does not deserialize: Mono then sends no reply through the inspector.</summary>
+		sealed class Formatter : IDispatchMessageFormatter
+		{
+			readonly IDispatchMessageFormatter _inner;
+
+			public Formatter(IDispatchMessageFormatter inner)
+			{
+				_inner = inner;
+			}
+
+			public void DeserializeRequest(Message message, object[] parameters)
+			{
+				try
+				{
+					_inner.DeserializeRequest(message, parameters);
+				}
+				catch (Exception)
+				{
+					var state = OperationContext.Current.Extensions.Find<RequestState>();
+					if (state != null)
+					{
+						Inspector.EndRequest(state);
+					}
+					throw;
+				}
+			}
+
+			public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
+			{
+				return _inner.SerializeReply(messageVersion, parameters, result);
 			}
 		}
 

@@ -72,6 +72,15 @@ namespace ERepositoryTests.Host
 			Assert.Equal("System.ArgumentException", detail.Element(XName("InnerException")).Element(XName("Type")).Value);
 		}
 
+		[Fact]
+		public void RequestWhoseBodyDoesNotParseLeavesTheServiceAnswering()
+		{
+			_server.Call("Test", ServerFixture.Context + "<text><?xml version=\"1.0\"?><broken></text>");
+
+			var result = _server.Call("GetContractVersion", ServerFixture.Context);
+			Assert.Equal("1", result["GetContractVersionResult"].Element(XName("VersionNumber")).Value);
+		}
+
 		[Theory]
 		[InlineData("adminuser", "wrongpassword")]
 		[InlineData("adminuser", "a bad one")]
