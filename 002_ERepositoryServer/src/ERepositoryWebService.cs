@@ -1135,10 +1135,13 @@ namespace ERepositoryServer
                 throw new ArgumentNullException("persistor");
             if (metadataArray == null || metadataArray.Length < 1)
                 return;
-            // This early return skips the per-item clearing in NeedToAddThumbnail. With size 0,
-            // any thumbnails loaded by the persistor stay on the items.
+            // With size 0 no thumbnail is made; NeedToAddThumbnail clears any thumbnails loaded
+            // by the persistor.
             if (thumbnailSize <= 0)
+            {
+                Array.ForEach(metadataArray, M => NeedToAddThumbnail(M, thumbnailSize));
                 return;
+            }
 
             // parallelize thumbnail creation.
             if (ServerContext.GetParallelThumbnailCreation(tenant.AisType) == true)

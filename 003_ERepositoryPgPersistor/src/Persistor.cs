@@ -74,6 +74,8 @@ namespace ERepositoryPgPersistor
         {
           throw new ArgumentNullException(nameof(repository));
         }
+        // the name becomes a folder under the storage root, so it may not step out of it
+        ERepositoryServer.Persistence.Helpers.CheckRepositoryName(repository, nameof(repository));
 
         this.EnsurePathsAreLoaded();
 
@@ -405,9 +407,11 @@ namespace ERepositoryPgPersistor
       {
         throw new ERepositoryServer.Persistence.FileExistsException($"Cannot add new file to the repository '{repository}', because file '{fullFileName}' already exists on disk.");
       }
+      bool saved = false;
       try
       {
         string hash = SaveNewFile(fullFileName, content);
+        saved = true;
 
         var fi = new FileInfo(fullFileName);
         fi.LastWriteTime = dateTime;
@@ -437,7 +441,11 @@ namespace ERepositoryPgPersistor
       {
         try
         {
-          File.Delete(fullFileName);
+          // a file that another request created first is not this request's to delete
+          if (saved)
+          {
+            File.Delete(fullFileName);
+          }
         }
         catch (Exception ex)
         {
@@ -571,10 +579,12 @@ WHERE NOT EXISTS (SELECT 1 FROM upsert);
         var fi = new FileInfo(tmpPath);
         if (metadata.Length >= 0 && (metadata.Length != fi.Length))
         {
+          File.Delete(tmpPath);
           throw new InvalidOperationException($"Invalid length of the file ID='{metadata.FileID}' repository='{metadata.Repository}' path='{metadata.FilePath}'. Declared length: {metadata.Length}, content length: {fi.Length}.");
         }
         if (!string.IsNullOrEmpty(metadata.Sha256) && !string.Equals(hash, metadata.Sha256, StringComparison.OrdinalIgnoreCase))
         {
+          File.Delete(tmpPath);
           throw new InvalidOperationException($"Invalid SHA256 hash of the file ID='{metadata.FileID}' repository='{metadata.Repository}' path='{metadata.FilePath}'. Declared hash: '{metadata.Sha256}', content hash: '{hash}'.");
         }
 
@@ -709,15 +719,25 @@ WHERE NOT EXISTS (SELECT 1 FROM upsert);
       string result = null;
       using (FileStream output = new FileStream(fullFileName, FileMode.CreateNew, FileAccess.Write, FileShare.Read))
       {
-        using (SHA256 sha256 = SHA256.Create())
+        try
         {
-          using (CryptoStream cs = new CryptoStream(output, sha256, CryptoStreamMode.Write))
+          using (SHA256 sha256 = SHA256.Create())
           {
-            content.CopyTo(cs);
-            cs.FlushFinalBlock();
-          }
+            using (CryptoStream cs = new CryptoStream(output, sha256, CryptoStreamMode.Write))
+            {
+              content.CopyTo(cs);
+              cs.FlushFinalBlock();
+            }
 
-          result = ERepositoryServer.Persistence.Helpers.ToHexString(sha256.Hash);
+            result = ERepositoryServer.Persistence.Helpers.ToHexString(sha256.Hash);
+          }
+        }
+        catch
+        {
+          // the partly written file is this call's own
+          output.Dispose();
+          File.Delete(fullFileName);
+          throw;
         }
       }
 
@@ -903,7 +923,15 @@ VALUES(
 
         if (logInfo != null)
         {
-          LogOperation(cnString, new Guid(file.FileID), file.Repository, logInfo, ERepositoryServer.Persistence.OperationType.Read, null, state);
+          try
+          {
+            LogOperation(cnString, new Guid(file.FileID), file.Repository, logInfo, ERepositoryServer.Persistence.OperationType.Read, null, state);
+          }
+          catch
+          {
+            result.Dispose();
+            throw;
+          }
         }
       }
       return result;

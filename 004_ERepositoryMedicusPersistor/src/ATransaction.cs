@@ -40,6 +40,7 @@ namespace ERepositoryMedicusPersistor
 						string directoryName = Path.GetDirectoryName(_connection.Database).Trim();
 						if (string.IsNullOrEmpty(directoryName))
 						{
+							Dispose();
 							throw new ArgumentException("Could not get repository root directory for database '" + aisUrl + "'.");
 						}
 						string commandText = "select A_SetRoot(@PATH) as \"RESULT\" from RDB$DATABASE";
@@ -48,6 +49,7 @@ namespace ERepositoryMedicusPersistor
 							fbCommand.Parameters.AddWithValue("@PATH", directoryName);
 							if ((int)fbCommand.ExecuteScalar() == 0)
 							{
+								Dispose();
 								throw new ArgumentException("Could not set repository root directory for database '" + aisUrl + "'.");
 							}
 						}

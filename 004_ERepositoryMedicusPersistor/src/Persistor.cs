@@ -206,7 +206,10 @@ namespace ERepositoryMedicusPersistor
 					try
 					{
 						FileDelete(aTransaction, contentPath);
-						FileMove(aTransaction, tempPath, contentPath);
+						if (!FileMove(aTransaction, tempPath, contentPath))
+						{
+							throw new IOException("Could not move file '" + tempPath + "' to '" + contentPath + "'.");
+						}
 					}
 					catch
 					{
@@ -457,7 +460,10 @@ namespace ERepositoryMedicusPersistor
 					{
 						FileDelete(t, path);
 					}
-					FileMove(t, tempPath, path);
+					if (!FileMove(t, tempPath, path))
+					{
+						throw new IOException("Could not move file '" + tempPath + "' to '" + path + "'.");
+					}
 				}
 				t.Commit();
 			}
@@ -749,7 +755,7 @@ namespace ERepositoryMedicusPersistor
 			{
 				return false;
 			}
-			if (directory.StartsWith(" ") || directory.StartsWith(".") || directory.EndsWith(" ") || directory.EndsWith("."))
+			if (directory.StartsWith(" ") || directory.StartsWith(".") || directory.StartsWith("\\") || directory.EndsWith(" ") || directory.EndsWith("."))
 			{
 				return false;
 			}
@@ -886,6 +892,10 @@ namespace ERepositoryMedicusPersistor
 								}
 							}
 						}
+					}
+					if (saveResult == 0)
+					{
+						throw new IOException("Could not save file '" + filePath + "'.");
 					}
 				}
 				sha256 = Helpers.ToHexString(sHA.Hash);

@@ -75,9 +75,9 @@ namespace ERepository
             keyword_ascending = "ASC|ASCENDING";
             keyword_descending = "DESC|DESCENDING";
             // A column is either a bracketed name, which may contain commas, or text up to the
-            // next comma; the optional direction keyword must come right before a comma or the
-            // end.
-            pattern = @"(^\s*|,\s*)(?<col>\[[^\]]+\]|[^,]*?)\s*(?<dir>" + keyword_ascending + "|" + keyword_descending + @")?\s*(?=,|$)";
+            // next comma; the optional direction keyword, after white space, must come right
+            // before a comma or the end.
+            pattern = @"(^\s*|,\s*)(?<col>\[[^\]]+\]|[^,]*?)(\s+(?<dir>" + keyword_ascending + "|" + keyword_descending + @"))?\s*(?=,|$)";
 
             m = Regex.Match(order, pattern, RegexOptions.IgnoreCase);
             // pos tracks the end of the last match; the loop stops once the matches reach the end

@@ -266,7 +266,11 @@ namespace ERepositoryServer.Authentication
 			// we must do custom login recovery and have own default database
 			builder.InitialCatalog = String.Empty;
 
-			builder.NetworkLibrary = "dbmslpcn";
+			// shared memory reaches only a server on this machine
+			if (dataSource.StartsWith("(local)", StringComparison.OrdinalIgnoreCase))
+			{
+				builder.NetworkLibrary = "dbmslpcn";
+			}
 
 			builder.ApplicationName = typeof(DentistAuthProvider).FullName;
 

@@ -124,7 +124,8 @@ namespace ERepositoryServer.Authentication
 					var username = pair[0];
 					var password = pair.Length > 1 ? pair[1] : null;
 
-					if (authProvider.ValidateUser(tenant, username, password, state: null))
+					// credentials without the colon carry no password and are refused, as the providers take no null password
+					if (password != null && authProvider.ValidateUser(tenant, username, password, state: null))
 					{
 						identity = new GenericIdentity(username, "Basic");
 					}

@@ -423,7 +423,7 @@ namespace ERepositoryServer.Persistence {
             if(img.Width > img.Height) {
                 if(img.Width > thumbnailSize) {
                     float coef = ((float)thumbnailSize) / ((float)img.Width);
-                    int newHeight = checked((int)((coef * img.Height) + 0.5f));
+                    int newHeight = Math.Max(1, checked((int)((coef * img.Height) + 0.5f)));
                     return new Bitmap(img, thumbnailSize, newHeight);
                 } else {
                     return new Bitmap(img);
@@ -431,7 +431,7 @@ namespace ERepositoryServer.Persistence {
             } else {
                 if(img.Height > thumbnailSize) {
                     float coef = ((float)thumbnailSize) / ((float)img.Height);
-                    int newWidth = checked((int)((coef * img.Width) + 0.5f));
+                    int newWidth = Math.Max(1, checked((int)((coef * img.Width) + 0.5f)));
                     return new Bitmap(img, newWidth, thumbnailSize);
                 } else {
                     return new Bitmap(img);

@@ -236,9 +236,9 @@ namespace ERepositoryServer.Persistence
 		public Tenant[] GetTenants(Object state)
 		{
 			Directory.CreateDirectory(_warehouseRoot);
-			// Directory.GetDirectories returns full paths, so each tenant URL carries the whole
-			// path after the prefix, not just the folder name.
-			return Array.ConvertAll<string, Tenant>(Directory.GetDirectories(_warehouseRoot), S => new Tenant(AISTYPE, AISURL_START + S));
+			// Directory.GetDirectories returns full paths; each tenant URL takes only the folder
+			// name, the database name that GetDbName reads back.
+			return Array.ConvertAll<string, Tenant>(Directory.GetDirectories(_warehouseRoot), S => new Tenant(AISTYPE, AISURL_START + System.IO.Path.GetFileName(S)));
 		}
 
 		public void CheckNewFileMetadata(Tenant tenant, string repository, FileNewMetadata metadata, Object state)
@@ -320,6 +320,7 @@ namespace ERepositoryServer.Persistence
 				throw new FileExistsException(string.Format("Cannot add new file to the repository '{0}', because file '{1}' already exists on disk.", repository, fullFilePath));
 
 			//transfer the file and save the hash
+			bool opened = false;
 			try
 			{
 				string sha256;
@@ -330,6 +331,7 @@ namespace ERepositoryServer.Persistence
 				using (var hasher = SHA256.Create())
 				using (CryptoStream hs = new CryptoStream(fs, hasher, CryptoStreamMode.Write))
 				{
+					opened = true;
 					content.CopyTo(hs);
 					// FlushFinalBlock must run before reading hasher.Hash; until then the hash is
 					// not complete.
@@ -367,10 +369,11 @@ namespace ERepositoryServer.Persistence
 			}
 			catch (Exception)
 			{
-				// Any failure, including a duplicate key from the table, removes the file just
-				// written so disk and metadata do not drift apart. With overwrite this also
-				// deletes the file that was there before.
-				File.Delete(fullFilePath);
+				// Any failure after the file was opened, including a duplicate key from the table,
+				// removes the file just written so disk and metadata do not drift apart. With
+				// overwrite this also deletes the file that was there before. A file that another
+				// caller created first is not this call's to delete.
+				if (opened) File.Delete(fullFilePath);
 				throw;
 			}
 
@@ -476,10 +479,16 @@ namespace ERepositoryServer.Persistence
 			}
 
 			// The file swap and the metadata replace happen under the table lock, so readers
-			// through the table see either the old pair or the new one. The index was found
-			// outside the lock and is used as found.
+			// through the table see either the old pair or the new one. The index is looked up
+			// again under the lock, as a delete since the first lookup shifts the rows.
 			lock (db.Metadata.SyncRoot)
 			{
+				index = db.Metadata.FindIndex(file);
+				if (index < 0)
+				{
+					if (!String.IsNullOrEmpty(tempPath)) File.Delete(tempPath);
+					throw new FileNotFoundException(string.Format(Resources.FILE_ID_0_NOT_FOUND_IN_REPOSITORY_1, file.FileID, file.Repository));
+				}
 				if (!String.IsNullOrEmpty(tempPath))
 				{
 					File.Delete(currPath);

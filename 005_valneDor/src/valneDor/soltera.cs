@@ -97,6 +97,7 @@ namespace valneDor
                             proc.WaitForExit();
 
                             session.Log(string.Format("finish wait for pgctl|{0}", proc.Id));
+                            proc.Dispose();
 
                             // Up to 10 polls of 500 ms each, about 5 s in total. If the file is
                             // still present after that, actionResult stays Failure.

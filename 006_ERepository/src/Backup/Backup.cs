@@ -256,7 +256,7 @@ namespace ERepository.Backup
 			}
 			try
 			{
-				FireMessage(string.Format(Resources.BK_BACKING_UP_TO_BCK_0,targetPath));
+				FireMessage(Resources.BK_BACKING_UP_TO_BCK_0,targetPath);
 				copiedFiles = CreateBackup(starter,target,repository,diffFrom);
 			}
 			finally
@@ -324,7 +324,7 @@ namespace ERepository.Backup
 			}
 			try
 			{
-				FireMessage(string.Format(Resources.BK_RESTORING_FROM_BCK_0,sourcePath));
+				FireMessage(Resources.BK_RESTORING_FROM_BCK_0,sourcePath);
 				copiedFiles = Restore(starter,source,repository);
 			}
 			finally
@@ -535,9 +535,10 @@ namespace ERepository.Backup
 				));
 			}
 
-			// A backup of all repositories, which has a null Repository, may be restored for any
-			// single repository. A backup of one repository must match the requested one.
-			if(manifest.Repository != null && ! StringsAreEqual(manifest.Repository,repository))
+			// A backup of all repositories, which has a null, empty or blank Repository, may be
+			// restored for any single repository. A backup of one repository must match the
+			// requested one.
+			if(! string.IsNullOrWhiteSpace(manifest.Repository) && ! StringsAreEqual(manifest.Repository,repository))
 			{
 				throw new InvalidOperationException(string.Format(Resources.BK_RST_BCK_0_BAD_REPOSITORY_1_CURRENT_2
 					,source.Name
@@ -838,10 +839,13 @@ namespace ERepository.Backup
 			FireMessage(Resources.BK_GETTING_LIST_FILES_TO_RESTORE);
 
 			List<FileMetadata> filesToRestore = new List<FileMetadata>();
-			// All manifest entries are walked, not just the candidates, so a repository filter
-			// does not narrow this list.
+			// Entries outside the repository filter are skipped: they are not candidates, and
+			// the server was not asked whether they exist.
 			foreach(FileMetadata currentFileMetadata in manifest.FileMetadataList)
 			{
+				if(! string.IsNullOrWhiteSpace(repository) && ! repository.Equals(currentFileMetadata.Repository,StringComparison.OrdinalIgnoreCase))
+					continue;
+
 				int existingFileIndex;
 				if(existingFilesIndex.TryGetValue(new FileIdentifier(currentFileMetadata.Repository,currentFileMetadata.FileID),out existingFileIndex))
 				{
@@ -942,11 +946,11 @@ namespace ERepository.Backup
 									));
 								}
 
-								FireMessage(string.Format(Resources.BK_CANNOT_RESTORE_CNTNT_FILE_ID_0_REPO_1_PATH_2_RESTORING_MNFST
+								FireMessage(Resources.BK_CANNOT_RESTORE_CNTNT_FILE_ID_0_REPO_1_PATH_2_RESTORING_MNFST
 									,currentFileMetadata.FileID
 									,currentFileMetadata.Repository
 									,currentFileMetadata.FilePath
-								));
+								);
 
 								starter.RestoreFileNoContent(currentFileMetadata);
 							}

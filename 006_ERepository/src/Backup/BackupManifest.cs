@@ -161,8 +161,12 @@ namespace ERepository.Backup
                             case nameof(FileMetadataList):
                                 // Each FileMetadata child is consumed by FileMetadata.ReadFromXml;
                                 // ReadToNextSibling then moves to the next one until the list
-                                // element ends.
-                                if (reader.ReadToDescendant("FileMetadata"))
+                                // element ends. An empty <FileMetadataList/> is only stepped over.
+                                if (reader.IsEmptyElement)
+                                {
+                                    reader.Read();
+                                }
+                                else if (reader.ReadToDescendant("FileMetadata"))
                                 {
                                     do
                                     {

@@ -43,14 +43,12 @@ namespace ERepository.Helpers
 				if ( img != null )
 				{
 					thumbSize = img.Size;
-					// The bytes are encoded as PNG here even though the thumbnail below is tagged
-					// JPEG; anything decoding these bytes sees PNG data.
 					thumbBytes = GetThumbnailBytes(img, ThumbnailFormat.PNG);
 				}
 			}
 			FileThumbnail thmb = null;
 			if ( thumbBytes != null )
-				thmb = new FileThumbnail(thumbSize.Width, thumbSize.Height, ThumbnailFormat.JPEG, 0, thumbBytes);
+				thmb = new FileThumbnail(thumbSize.Width, thumbSize.Height, ThumbnailFormat.PNG, 0, thumbBytes);
 			return thmb;
 		}
 
@@ -88,9 +86,7 @@ namespace ERepository.Helpers
 			{
 				tempFile = CreateEmptyTempFile(extension);
 				int hr = NativeMethods.SHCreateItemFromParsingName(tempFile, IntPtr.Zero, ref NativeMethods.IID_IShellItemImageFactory, out factory);
-				// The HRESULT from the call is not what gets converted; the exception comes from
-				// the last Win32 error instead.
-				if ( hr != 0 ) throw Marshal.GetExceptionForHR(Marshal.GetHRForLastWin32Error());
+				if ( hr != 0 ) throw Marshal.GetExceptionForHR(hr);
 				IntPtr hImg = IntPtr.Zero;
 				try
 				{

@@ -121,9 +121,9 @@ namespace ERepository.UI
                         if (diffTime > TimeSpan.Zero && diffProgress > 0)
                         {
                             // Estimate = ticks per percent point since the first report × (100 −
-                            // diffProgress). Example: 20 points in 20 s gives 1 s per point, so 80
-                            // × 1 s = 80 s.
-                            long remainingTicks = (100 - diffProgress) * (diffTime.Ticks / diffProgress);
+                            // current percent). Example: 20 points in 20 s gives 1 s per point, so
+                            // at 70 % that is 30 × 1 s = 30 s.
+                            long remainingTicks = (100 - progressBar.Value) * (diffTime.Ticks / diffProgress);
                             //zaokrouhlení na sekundy
                             remainingTicks = TimeSpan.TicksPerSecond * (remainingTicks / TimeSpan.TicksPerSecond + Math.Sign(remainingTicks % TimeSpan.TicksPerSecond));
                             TimeSpan remainingTime = TimeSpan.FromTicks(remainingTicks);

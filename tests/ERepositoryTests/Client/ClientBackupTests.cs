@@ -142,6 +142,28 @@ namespace ERepositoryTests.Client
 			Assert.Equal(_files[0].FilePath, restored.FilePath);
 			Assert.Equal(_files[0].Sha256, restored.Sha256);
 			Assert.Contains("Restored successfully!", File.ReadAllText(log));
+
+			// a backup of all repositories, in a folder whose name holds braces, restored for one repository
+			string braced = Target("{0}" + name);
+			Assert.Equal(3, Com.CreateBackup(0, braced, null, DateTime.FromOADate(0), false, null, -1, false));
+			DeleteAll(_files[0], _files[2]);
+			Assert.Equal(1, Com.RestoreFromBackup(0, braced, ClientSession.Repository, null, -1, false));
+			Assert.Equal("alpha", _s.Read(_files[0]));
+			Assert.Null(_s.Read(_files[2]));
+		}
+
+		[Fact]
+		public void RestoreFromABackupWhoseFileListIsEmpty()
+		{
+			string target = Target("bk"), manifestPath = Path.Combine(target, "manifest.xml");
+			Com.CreateBackup(0, target, null, DateTime.FromOADate(0), false, null, -1, false);
+			XDocument manifest = XDocument.Load(manifestPath);
+			manifest.Descendants("FileMetadata").Remove();
+			manifest.Save(manifestPath);
+
+			var restore = System.Threading.Tasks.Task.Run(() => Com.RestoreFromBackup(0, target, null, null, -1, false));
+			Assert.True(restore.Wait(TimeSpan.FromSeconds(60)), "The restore did not finish.");
+			Assert.Equal(0, restore.Result);
 		}
 
 		[Fact]
@@ -153,7 +175,9 @@ namespace ERepositoryTests.Client
 			// a's content is gone from the backup and its entry says it has none; b's content is
 			// gone while its entry still has a length
 			XDocument manifest = XDocument.Load(manifestPath);
-			manifest.Descendants("FileMetadata").Single(e => (string)e.Element("FileID") == _files[0].FileID).Element("Length").Value = "-1";
+			XElement entry = manifest.Descendants("FileMetadata").Single(e => (string)e.Element("FileID") == _files[0].FileID);
+			entry.Element("Length").Value = "-1";
+			entry.Element("FilePath").Value = "{0}" + _files[0].FilePath;
 			manifest.Save(manifestPath);
 			File.Delete(Path.Combine(target, "Docs", _files[0].FilePath));
 			File.Delete(Path.Combine(target, "Docs", _files[1].FilePath));

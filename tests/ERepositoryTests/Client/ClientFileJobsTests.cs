@@ -216,6 +216,8 @@ namespace ERepositoryTests.Client
 			Assert.Equal(3, page.TotalCount);
 			Assert.Equal(1, page.Count);
 			Assert.EndsWith("/b.txt", page.GetItem(0).FilePath);
+			sort.FillFromString("ItemDesc");
+			Assert.Equal("[ItemDesc] ASC", sort.ToString());
 		}
 
 		[Fact]

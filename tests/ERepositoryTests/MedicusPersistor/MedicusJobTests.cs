@@ -94,6 +94,15 @@ namespace ERepositoryTests.MedicusPersistor
 			var unknownVisit = NewMetadata();
 			unknownVisit.VisitID = "DEK-" + int.MaxValue;
 			Assert.Equal("System.ArgumentException", FaultType("PrepareMetadataForAdd", Param("repository", "eParafa") + Param("metadata", unknownVisit)));
+
+			// a folder named like a stored document takes no file: the failed save is an error, not a document
+			var first = NewMetadata("doc");
+			first.DirectoryName = name;
+			Put(Prepare(first), Encoding.UTF8.GetBytes("doc"));
+			var inside = NewMetadata("inner");
+			inside.DirectoryName = name + "\\doc.txt";
+			using (var response = _server.Rest(HttpMethod.Put, "file?metadata=" + Prepare(inside) + "&clientMachine=TESTPC", Encoding.UTF8.GetBytes("lost"), aisType: "MEDICUS", aisUrl: MedicusDb.AisUrl))
+				Assert.StartsWith("<ExceptionDetailEx", response.Content.ReadAsStringAsync().Result);
 		}
 
 		[Fact]

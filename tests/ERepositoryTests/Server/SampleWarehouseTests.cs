@@ -97,6 +97,14 @@ namespace ERepositoryTests.Server
 		}
 
 		[Fact]
+		public void GetTenantsGivesEachDatabaseByItsName()
+		{
+			var file = Add("x");
+			Tenant tenant = _warehouse.GetTenants(null).Single(T => T.AisUrl == _tenant.AisUrl);
+			Assert.Equal(file.FileID, _warehouse.ListFileMetadata(tenant, new[] { file }, 0, null).Single().FileID);
+		}
+
+		[Fact]
 		public void RestoreWithAndWithoutContent()
 		{
 			var a = Add("keep me");
